@@ -97,8 +97,8 @@ namespace roustabout.oauth2
                 .ReadAsStringAsync();
 
 
-            // Fields absent from the JSON leave the template values in place, so a missing token
-            // comes back as an empty string.
+            // Newtonsoft passes null for fields absent from the JSON, so an error answer without a
+            // token comes back with Token and Refresh null.
             var token = JsonConvert.DeserializeAnonymousType(tokenJson, new {access_token = "", refresh_token = ""});
 
             // The listener stops only after the token exchange succeeds; an exception above leaves
