@@ -52,9 +52,9 @@ namespace roustabout.oauth2
             var state = NewState();
             var loginUrl =
                 $"{this.authurl.Replace("\"", "%22")}{(this.authurl.Contains("?") ? "&" : "?")}client_id={Uri.EscapeDataString(appid ?? "")}&redirect_uri=http://127.0.0.1:{callbackport}/callback&response_type=code&state={state}";
-            Process.Start(new ProcessStartInfo("explorer.exe", $"\"{loginUrl}\"") {UseShellExecute = false});
+            Process.Start(new ProcessStartInfo("explorer.exe", $"\"{loginUrl}\"") {UseShellExecute = false}).Dispose();
 
-            var builder = WebHost.CreateDefaultBuilder()
+            using var builder = WebHost.CreateDefaultBuilder()
                 .ConfigureKestrel((context, options) => { options.Listen(IPAddress.Loopback, (int) callbackport); })
                 .UseStartup<OauthStartup>()
                 .Build();
@@ -82,7 +82,7 @@ namespace roustabout.oauth2
                 Query = null;
             }
 
-            HttpClient client = new HttpClient();
+            using HttpClient client = new HttpClient();
 
             Dictionary<string, string> req = new Dictionary<string, string>();
             req["client_id"] = appid;
@@ -93,16 +93,16 @@ namespace roustabout.oauth2
             req["client_secret"] = secret;
 
             // A null tokenurl becomes an empty string before the post is sent.
-            var tokenJson = await (await client.PostAsync(tokenurl ?? "", new FormUrlEncodedContent(req))).Content
-                .ReadAsStringAsync();
+            using var response = await client.PostAsync(tokenurl ?? "", new FormUrlEncodedContent(req));
+            // An error status, such as a rejected code or client, throws instead of returning no tokens.
+            var tokenJson = await response.EnsureSuccessStatusCode().Content.ReadAsStringAsync();
 
 
-            // Newtonsoft passes null for fields absent from the JSON, so an error answer without a
+            // Newtonsoft passes null for fields absent from the JSON, so a success answer without a
             // token comes back with Token and Refresh null.
             var token = JsonConvert.DeserializeAnonymousType(tokenJson, new {access_token = "", refresh_token = ""});
 
-            // The listener stops only after the token exchange succeeds; an exception above leaves
-            // it running.
+            // The listener stops here, or through the using above when the token exchange throws.
             await builder.StopAsync();
 
             return new OAuthTokens() {Token = token.access_token, Refresh = token.refresh_token};

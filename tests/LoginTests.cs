@@ -1,3 +1,4 @@
+using System.Net.Http;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -22,12 +23,10 @@ namespace roustabout.oauth2.Tests
         }
 
         [Fact]
-        public async Task LoginWithAWrongSecretGetsNoToken()
+        public async Task LoginWithAWrongSecretThrows()
         {
-            var tokens = await new OAuthCli("demo-client", "wrong-secret", CallbackPort, Server + "/token",
-                Server + "/authorize").Login();
-
-            Assert.Null(tokens.Token);
+            await Assert.ThrowsAsync<HttpRequestException>(() => new OAuthCli("demo-client", "wrong-secret",
+                CallbackPort, Server + "/token", Server + "/authorize").Login());
         }
     }
 }
