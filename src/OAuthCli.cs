@@ -121,7 +121,7 @@ namespace roustabout.oauth2
         {
             StringBuilder output = new StringBuilder();
 
-            Process p = new Process()
+            using Process p = new Process()
             {
                 StartInfo =
                 {
@@ -133,15 +133,16 @@ namespace roustabout.oauth2
             {
                 if (showconsole)
                     Console.WriteLine(e.Data);
-                // e.Data is null at end of stream, and lines are appended without separators, so
-                // line breaks are lost from the returned text.
-                output.Append(e.Data);
+                // e.Data is null at end of stream; the handlers run on different threads, hence the lock.
+                if (e.Data != null)
+                    lock (output) output.AppendLine(e.Data);
             };
             p.ErrorDataReceived += (s, e) =>
             {
                 if (showconsole)
                     Console.WriteLine(e.Data);
-                output.Append(e.Data);
+                if (e.Data != null)
+                    lock (output) output.AppendLine(e.Data);
             };
             p.Start();
 
@@ -159,7 +160,7 @@ namespace roustabout.oauth2
         {
             StringBuilder output = new StringBuilder();
 
-            Process p = new Process()
+            using Process p = new Process()
             {
                 StartInfo =
                 {
@@ -171,13 +172,15 @@ namespace roustabout.oauth2
             {
                 if (showconsole)
                     Console.WriteLine(e.Data);
-                output.Append(e.Data);
+                if (e.Data != null)
+                    lock (output) output.AppendLine(e.Data);
             };
             p.ErrorDataReceived += (s, e) =>
             {
                 if (showconsole)
                     Console.WriteLine(e.Data);
-                output.Append(e.Data);
+                if (e.Data != null)
+                    lock (output) output.AppendLine(e.Data);
             };
             p.Start();
 

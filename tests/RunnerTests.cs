@@ -6,9 +6,9 @@ namespace roustabout.oauth2.Tests
     public class RunnerTests
     {
         [Fact]
-        public void RunCommandReturnsTheOutputLinesRunTogether()
+        public void RunCommandReturnsTheOutputLines()
         {
-            Assert.Equal("ab", Runner.RunCommand("echo a && echo b", false));
+            Assert.Equal("a\nb\n", Runner.RunCommand("echo a && echo b", false));
         }
 
         [Fact]
@@ -20,7 +20,7 @@ namespace roustabout.oauth2.Tests
         [Fact]
         public void RunPSCommandReturnsTheExpressionsOutput()
         {
-            Assert.Equal("6", Runner.RunPSCommand("Write-Output (2 * 3)", false));
+            Assert.Equal("6\n", Runner.RunPSCommand("Write-Output (2 * 3)", false));
         }
     }
 }
