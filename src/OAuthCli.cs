@@ -54,12 +54,12 @@ namespace roustabout.oauth2
                 $"{this.authurl.Replace("\"", "%22")}{(this.authurl.Contains("?") ? "&" : "?")}client_id={Uri.EscapeDataString(appid ?? "")}&redirect_uri=http://127.0.0.1:{callbackport}/callback&response_type=code&state={state}";
             Process.Start(new ProcessStartInfo("explorer.exe", $"\"{loginUrl}\"") {UseShellExecute = false}).Dispose();
 
-            using var builder = WebHost.CreateDefaultBuilder()
+            using var host = WebHost.CreateDefaultBuilder()
                 .ConfigureKestrel((context, options) => { options.Listen(IPAddress.Loopback, (int) callbackport); })
                 .UseStartup<OauthStartup>()
                 .Build();
 
-            await builder.StartAsync();
+            await host.StartAsync();
 
             while (true)
             {
@@ -103,7 +103,7 @@ namespace roustabout.oauth2
             var token = JsonConvert.DeserializeAnonymousType(tokenJson, new {access_token = "", refresh_token = ""});
 
             // The listener stops here, or through the using above when the token exchange throws.
-            await builder.StopAsync();
+            await host.StopAsync();
 
             return new OAuthTokens() {Token = token.access_token, Refresh = token.refresh_token};
         }
